@@ -25,6 +25,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Configuration;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace BrivoNia
 {
@@ -929,9 +930,9 @@ namespace BrivoNia
                     X509Name name = new X509Name((string)entry[1]);
                     int id = 0;
                     firmante = new Firmante();
-                    foreach (DerObjectIdentifier oid in name.GetOids())
+                    foreach (DerObjectIdentifier oid in name.GetOidList())
                     {
-                        string dato = (string)name.GetValues(oid)[0];
+                        string dato = (string)name.GetValueList(oid)[0];
                         switch (oid.Id)
                         {
                             case "1.3.6.1.4.1.5734.1.1":
@@ -1054,9 +1055,9 @@ namespace BrivoNia
                 X509Name subject = cert.SubjectDN;
                 int id = 0;
                 string nombreCompleto = null;
-                foreach (DerObjectIdentifier ad in subject.GetOids())
+                foreach (DerObjectIdentifier ad in subject.GetOidList())
                 {
-                    ArrayList valores = subject.GetValues(ad);
+                    IList valores = subject.GetValueList(ad);
                     string dato = (string)valores[0];
                     switch (ad.Id)
                     {
@@ -1159,9 +1160,9 @@ namespace BrivoNia
                         X509Name name = new X509Name((string)entry[1]);
                         int id = 0;
                         firmante = new Firmante();
-                        foreach (DerObjectIdentifier oid in name.GetOids())
+                        foreach (DerObjectIdentifier oid in name.GetOidList())
                         {
-                            string dato = (string)name.GetValues(oid)[0];
+                            string dato = (string)name.GetValueList(oid)[0];
                             switch (oid.Id)
                             {
                                 case "2.5.4.3":
@@ -1233,10 +1234,10 @@ namespace BrivoNia
                 // Obtiene el nombre
                 int id = 0;
                 String apellidos = null;
-                ArrayList values = subject.GetOids();
+                IList values = subject.GetOidList();
                 foreach (DerObjectIdentifier ad in values)
                 {
-                    ArrayList x = subject.GetValues(ad);
+                    IList x = subject.GetValueList(ad);
                     string dato = (string)x[0];
                     switch (ad.Id)
                     {
