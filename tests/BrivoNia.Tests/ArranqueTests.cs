@@ -1,0 +1,137 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace BrivoNia.Tests
+{
+    /// <summary>Start: settings from config.xml, the party list and the main window.</summary>
+    public class ArranqueTests
+    {
+        public ArranqueTests()
+        {
+            Ayuda.Restablece();
+        }
+
+        static void Arranca()
+        {
+            Ayuda.Llama(typeof(Program), "StartConfig");
+            Ayuda.Llama(typeof(Program), "LeePartidos");
+        }
+
+        [Fact]
+        public void Arranque_carga_la_lista_del_servidor_con_sus_reglas_y_abre_la_ventana()
+        {
+            Ayuda.ListaServida(@"<listaCandidaturas><eleccion>
+  <candidaturasCircunscripcion><circunscripcion> Madrid </circunscripcion>
+    <candidatura><nombre>UNO</nombre></candidatura>
+    <candidatura><nombre>UNO</nombre><email>repetido@uno.example</email></candidatura>
+    <candidatura><nombre> </nombre><email>sin@nombre.example</email></candidatura>
+    <candidatura><nombre>DOS</nombre><email>primero@dos.example</email></candidatura>
+  </candidaturasCircunscripcion>
+  <candidaturasCircunscripcion><circunscripcion>Madrid</circunscripcion>
+    <candidatura><nombre>TRES</nombre></candidatura>
+  </candidaturasCircunscripcion>
+  <candidaturasCircunscripcion><circunscripcion>Sevilla</circunscripcion>
+    <candidatura><nombre>DOS</nombre><email>segundo@dos.example</email></candidatura>
+    <candidatura><nombre>UNO</nombre><email>sevilla@uno.example</email></candidatura>
+  </candidaturasCircunscripcion>
+  <candidaturasCircunscripcion><circunscripcion>Soria</circunscripcion>
+    <candidatura><nombre></nombre></candidatura>
+  </candidaturasCircunscripcion>
+</eleccion></listaCandidaturas>");
+            string titulo = null;
+            object[] circunscripciones = null;
+            List<string> partidos = null;
+            List<string> mensajes = Ayuda.EnUI(() =>
+            {
+                Arranca();
+                partidos = new List<string>(Program.partidos);
+                using (FormElecciones fe = new FormElecciones())
+                {
+                    titulo = fe.Text;
+                    ComboBox circ = Ayuda.Campo<ComboBox>(fe, "comboBoxcircunscripcionINE");
+                    circunscripciones = new object[circ.Items.Count];
+                    circ.Items.CopyTo(circunscripciones, 0);
+                }
+            });
+
+            Assert.Empty(mensajes);
+            Assert.Equal("MelrotorSign BrivoNia v1.0", titulo);
+            Assert.Equal(new object[] { "Madrid", "Sevilla" }, circunscripciones);
+            Assert.Equal(new[] { "UNO", "DOS" }, partidos);
+            Assert.Equal(new[] { "UNO", "DOS" }, Program.partidosCircunscripcion["Madrid"]);
+            Assert.Equal(new[] { "DOS", "UNO" }, Program.partidosCircunscripcion["Sevilla"]);
+            Assert.Equal(2, Program.partidosCircunscripcion.Count);
+            Assert.Equal("primero@dos.example", Program.partidosEmail["DOS"]);
+            Assert.Equal("sevilla@uno.example", Program.partidosEmail["UNO"]);
+        }
+
+        [Fact]
+        public void Sin_servidor_se_avisa_y_se_usa_la_lista_local()
+        {
+            Ayuda.StandIns(false);
+            try
+            {
+                List<string> mensajes = Ayuda.EnUI(Arranca);
+                Assert.Equal(new[] { "No se pudo acceder al listado en red. Usando listado local." }, mensajes);
+                Assert.Equal(new[] { "Madrid", "Sevilla", "Valencia/València" }, new SortedSet<string>(Program.partidosCircunscripcion.Keys));
+                Assert.Equal("avales@partido-aval.example", Program.partidosEmail["PARTIDO DEL AVAL"]);
+            }
+            finally
+            {
+                Ayuda.StandIns(true);
+            }
+        }
+
+        [Fact]
+        public void Lista_sin_circunscripciones_termina_con_codigo_5()
+        {
+            Ayuda.ListaServida("<listaCandidaturas><eleccion/></listaCandidaturas>");
+            Assert.Equal(5, Ayuda.Programa("BrivoNia.exe", "", "sleep 8 key Return"));
+        }
+
+        [Fact]
+        public void Config_xml_da_los_valores_y_bloqueos_del_formulario()
+        {
+            Configuration sinFichero = null;
+            ComboBox circ = null, elecciones = null;
+            string[] candidaturas = null;
+            Ayuda.EnUI(() =>
+            {
+                Ayuda.Llama(typeof(Program), "StartConfig");
+                sinFichero = Properties.Settings.Default.Configuration;
+                File.WriteAllText(Path.Combine(Ayuda.Carpeta, "config.xml"), @"<?xml version=""1.0"" encoding=""utf-8""?>
+<settings>
+  <setting name=""Configuration"">
+    <struct name=""BrivoNia.Configuration"">
+      <field name=""DefaultINE"">Sevilla</field>
+      <field name=""LockINE"">true</field>
+      <field name=""DefaultElecciones"">SENADO</field>
+      <field name=""LockElecciones"">0</field>
+      <field name=""useTimeStamp"">false</field>
+    </struct>
+  </setting>
+</settings>");
+                Arranca();
+                FormElecciones fe = new FormElecciones();
+                // As after a certificate is found, so that only the locks disable the combos.
+                Ayuda.Campo<Panel>(fe, "panel2").Enabled = true;
+                circ = Ayuda.Campo<ComboBox>(fe, "comboBoxcircunscripcionINE");
+                elecciones = Ayuda.Campo<ComboBox>(fe, "comboBoxtipoelecciones");
+                ComboBox cand = Ayuda.Campo<ComboBox>(fe, "comboBoxCandidatura");
+                candidaturas = new string[cand.Items.Count];
+                cand.Items.CopyTo(candidaturas, 0);
+            });
+
+            Assert.True(sinFichero.useTimeStamp);
+            Assert.Null(sinFichero.DefaultINE);
+            Assert.False(Properties.Settings.Default.Configuration.useTimeStamp);
+            Assert.Equal("Sevilla", circ.SelectedItem);
+            Assert.False(circ.Enabled);
+            Assert.Equal("SENADO", elecciones.SelectedItem);
+            Assert.True(elecciones.Enabled);
+            Assert.Equal(new[] { "CANDIDATURA DEL SUR" }, candidaturas);
+        }
+    }
+}
