@@ -731,7 +731,7 @@ namespace BrivoNia
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
             X509Certificate2Collection certs = new X509Certificate2Collection();
-            certs = store.Certificates;
+            certs.AddRange(store.Certificates);
             store.Close();
 
             X509Certificate2Collection certs_with_key = new X509Certificate2Collection();

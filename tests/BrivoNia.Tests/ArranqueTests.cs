@@ -13,12 +13,6 @@ namespace BrivoNia.Tests
             Ayuda.Restablece();
         }
 
-        static void Arranca()
-        {
-            Ayuda.Llama(typeof(Program), "StartConfig");
-            Ayuda.Llama(typeof(Program), "LeePartidos");
-        }
-
         [Fact]
         public void Arranque_carga_la_lista_del_servidor_con_sus_reglas_y_abre_la_ventana()
         {
@@ -45,7 +39,7 @@ namespace BrivoNia.Tests
             List<string> partidos = null;
             List<string> mensajes = Ayuda.EnUI(() =>
             {
-                Arranca();
+                Ayuda.Arranca();
                 partidos = new List<string>(Program.partidos);
                 using (FormElecciones fe = new FormElecciones())
                 {
@@ -73,7 +67,7 @@ namespace BrivoNia.Tests
             Ayuda.StandIns(false);
             try
             {
-                List<string> mensajes = Ayuda.EnUI(Arranca);
+                List<string> mensajes = Ayuda.EnUI(Ayuda.Arranca);
                 Assert.Equal(new[] { "No se pudo acceder al listado en red. Usando listado local." }, mensajes);
                 Assert.Equal(new[] { "Madrid", "Sevilla", "Valencia/València" }, new SortedSet<string>(Program.partidosCircunscripcion.Keys));
                 Assert.Equal("avales@partido-aval.example", Program.partidosEmail["PARTIDO DEL AVAL"]);
@@ -113,7 +107,7 @@ namespace BrivoNia.Tests
     </struct>
   </setting>
 </settings>");
-                Arranca();
+                Ayuda.Arranca();
                 FormElecciones fe = new FormElecciones();
                 // As after a certificate is found, so that only the locks disable the combos.
                 Ayuda.Campo<Panel>(fe, "panel2").Enabled = true;
