@@ -53,18 +53,20 @@ accuracy = secs:1
 ess_cert_id_alg = sha1
 CNF
     echo 01 > tsaserial
-    # Mono's store names are case-sensitive folders; the program opens "MY", certmgr writes "My".
-    mkdir -p ~/.config/.mono/certs/My && ln -sfn My ~/.config/.mono/certs/MY
-    cert-sync --user ca.pem >/dev/null
     for kind in dnie fnmt accv; do
         openssl x509 -in "$kind-root.pem" -outform der -out "$kind-root.cer"
-        certmgr -add -c Trust "$kind-root.cer" >/dev/null
         openssl pkcs12 -export -in "$kind.pem" -inkey "$kind.key" -out "$kind.pfx" -passout pass:brivonia \
             -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
-        certmgr -add -c -p brivonia My "$kind.pfx" >/dev/null
     done
     touch done
 fi
+# Mono's store names are case-sensitive folders; the program opens "MY", certmgr writes "My".
+mkdir -p ~/.config/.mono/certs/My && ln -sfn My ~/.config/.mono/certs/MY
+cert-sync --user ca.pem >/dev/null
+for kind in dnie fnmt accv; do
+    certmgr -add -c Trust "$kind-root.cer" >/dev/null
+    certmgr -add -c -p brivonia My "$kind.pfx" >/dev/null
+done
 grep -q "candidaturas.example" /etc/hosts || echo "127.0.0.1 candidaturas.example tsa.example smtp.correo.example" >> /etc/hosts
 
 /usr/bin/python3 "$here/server.py" "$state/participantes.xml" "$state" > server.log 2>&1 & echo $! > server.pid
