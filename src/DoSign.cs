@@ -515,7 +515,7 @@ namespace BrivoNia
 				    	MailMessage nEmail = new MailMessage("avales@remitente.example", receptor, emisor + " avala su candidatura","");
 						//To send a File as Attachment
 						memStream = new System.IO.MemoryStream(toSave);
-						Attachment attfile = new Attachment(memStream, "application/octet-stream");
+						Attachment attfile = new Attachment(memStream, f.ID + ".xml", "application/octet-stream");
 						ContentDisposition disposition = attfile.ContentDisposition;
 						DateTime currentTime = DateTime.Now;
 						disposition.CreationDate = currentTime;
