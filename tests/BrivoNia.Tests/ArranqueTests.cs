@@ -82,7 +82,7 @@ namespace BrivoNia.Tests
         public void Lista_sin_circunscripciones_termina_con_codigo_5()
         {
             Ayuda.ListaServida("<listaCandidaturas><eleccion/></listaCandidaturas>");
-            Assert.Equal(5, Ayuda.Programa("BrivoNia.exe", "", "sleep 8 key Return"));
+            Assert.Equal(5, Ayuda.Programa("BrivoNia.exe", "", Ayuda.Aceptar));
         }
 
         [Fact]

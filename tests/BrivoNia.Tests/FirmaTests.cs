@@ -21,9 +21,8 @@ namespace BrivoNia.Tests
     {
         static readonly string Guardado = Path.Combine(Path.GetTempPath(), "aval-prueba.xml");
         static readonly string Correo = Path.Combine(Ayuda.Estado, "mail", "new");
-        const string Ventana = "search --sync --name MelrotorSign ";
-        const string Si = "sleep 4 key Return";
-        static readonly string[] GuardaYTermina = { "sleep 3 type " + Guardado, "key Return", "sleep 3 key Return" };
+        const string Ventana = "^MelrotorSign|";
+        static readonly string[] GuardaYTermina = { "^Save As$|type " + Guardado, "^Save As$|key Return", Ayuda.Aceptar };
 
         public FirmaTests()
         {
@@ -42,11 +41,11 @@ namespace BrivoNia.Tests
         {
             List<string> pasos = new List<string>() {
                 inicio,
-                Ventana + "sleep 1 key Return",
-                "sleep 3 key Return",
-                "sleep 2 " + Ventana + "mousemove --window %1 328 487 click 1 sleep 0.5 type madr",
-                "key Tab sleep 1 key --repeat " + candidatura + " Down",
-                "sleep 1 " + Ventana + "mousemove --window %1 331 590 click 1" };
+                Ventana + "mousemove --window %1 319 112 click 1",
+                Ayuda.Aceptar,
+                Ventana + "sleep 2 mousemove --window %1 328 487 click 1 sleep 0.5 type madr",
+                Ventana + "key Tab sleep 1 key --repeat " + candidatura + " Down",
+                Ventana + "sleep 1 mousemove --window %1 331 590 click 1" };
             pasos.AddRange(respuestas);
             return Ayuda.Programa("Lanzador.exe", "DNIe", pasos.ToArray());
         }
@@ -77,7 +76,7 @@ namespace BrivoNia.Tests
         [Fact]
         public void Firmar_sella_envia_al_partido_y_guarda_el_aval()
         {
-            Assert.Equal(0, Firma("", 1, new[] { Si, Si }.Concat(GuardaYTermina).ToArray()));
+            Assert.Equal(0, Firma("", 1, new[] { "por Email$" + Ayuda.Si, "^Guardar en archivo$" + Ayuda.Si }.Concat(GuardaYTermina).ToArray()));
 
             XmlDocument doc = Aval();
             XmlNamespaceManager ns = Espacios(doc);
@@ -111,7 +110,7 @@ namespace BrivoNia.Tests
             Ayuda.StandIns(false);
             try
             {
-                Assert.Equal(2, Firma("sleep 6 key Return", 1, "sleep 4 key Return", "sleep 2 key Return"));
+                Assert.Equal(2, Firma(Ayuda.Aceptar, 1, Ayuda.Aceptar, Ayuda.Aceptar));
             }
             finally
             {
@@ -124,7 +123,7 @@ namespace BrivoNia.Tests
                 + "<field name=\"useTimeStamp\">false</field></struct></setting></settings>");
             string registro = Path.Combine(Ayuda.Estado, "server.log");
             int peticiones = Regex.Matches(File.ReadAllText(registro), "POST /tsa/").Count;
-            Assert.Equal(0, Firma("", 1, new[] { "sleep 3 key Tab Return", "sleep 3 key Return" }.Concat(GuardaYTermina).ToArray()));
+            Assert.Equal(0, Firma("", 1, new[] { "por Email$" + Ayuda.No, Ayuda.Aceptar }.Concat(GuardaYTermina).ToArray()));
             Assert.Equal(peticiones, Regex.Matches(File.ReadAllText(registro), "POST /tsa/").Count);
             Assert.Null(Aval().SelectSingleNode("//xades:UnsignedProperties", Espacios(Aval())));
             Assert.Empty(Directory.GetFiles(Correo));
@@ -132,13 +131,13 @@ namespace BrivoNia.Tests
             File.Delete(Path.Combine(Ayuda.Carpeta, "config.xml"));
 
             // A candidacy without email: the message, then the save.
-            Assert.Equal(0, Firma("", 2, new[] { Si }.Concat(GuardaYTermina).ToArray()));
+            Assert.Equal(0, Firma("", 2, new[] { Ayuda.Aceptar }.Concat(GuardaYTermina).ToArray()));
             Assert.Equal("UNION VECINAL", Aval().SelectSingleNode("/oce/avalcandidatura/candidatura/nombre").InnerText);
             Assert.Empty(Directory.GetFiles(Correo));
             File.Delete(Guardado);
 
             // The save dialog cancelled: "Operación cancelada" and 1.
-            Assert.Equal(1, Firma("", 2, Si, "sleep 3 key Escape", "sleep 3 key Return"));
+            Assert.Equal(1, Firma("", 2, Ayuda.Aceptar, "^Save As$|key Escape", Ayuda.Aceptar));
             Assert.False(File.Exists(Guardado));
         }
     }
