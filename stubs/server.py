@@ -4,9 +4,10 @@
 #    as first argument, read anew on every request;
 #  - https://tsa.example/tsa/, the RFC 3161 timestamp authority (POST application/timestamp-query):
 #    each query is answered by `openssl ts -reply` with the stand-in TSA certificate; Basic
-#    credentials are ignored.
+#    credentials are ignored. While STATE_DIR/tsa-caida exists it answers 503 after two seconds,
+#    as an unavailable authority behind a network would.
 # Usage: server.py LIST_FILE STATE_DIR   (STATE_DIR holds server.pem/server.key and tsa.cnf)
-import http.server, os, ssl, subprocess, sys, tempfile
+import http.server, os, ssl, subprocess, sys, tempfile, time
 
 lista, state = sys.argv[1], sys.argv[2]
 
@@ -28,6 +29,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         query = self.rfile.read(int(self.headers.get("Content-Length", 0)))
         if self.path != "/tsa/" or self.headers.get("Content-Type") != "application/timestamp-query":
             return self.answer(400, "text/plain", b"bad request")
+        if os.path.exists(os.path.join(state, "tsa-caida")):
+            time.sleep(2)
+            return self.answer(503, "text/plain", b"unavailable")
         with tempfile.NamedTemporaryFile(suffix=".tsq") as q:
             q.write(query)
             q.flush()

@@ -33,14 +33,13 @@ namespace BrivoNia.Tests
         }
 
         /// <summary>
-        /// After the steps of inicio, finds the certificate, types "madr" in the constituency and leaves it, takes the
+        /// Finds the certificate, types "madr" in the constituency and leaves it, takes the
         /// candidacy at the given position, clicks "Firmar" and answers what follows with
         /// respuestas; returns the exit code.
         /// </summary>
-        static int Firma(string inicio, int candidatura, params string[] respuestas)
+        static int Firma(int candidatura, params string[] respuestas)
         {
             List<string> pasos = new List<string>() {
-                inicio,
                 Ventana + "mousemove --window %1 319 112 click 1",
                 Ayuda.Aceptar,
                 Ventana + "sleep 2 mousemove --window %1 328 487 click 1 sleep 0.5 type madr",
@@ -76,7 +75,7 @@ namespace BrivoNia.Tests
         [Fact]
         public void Firmar_sella_envia_al_partido_y_guarda_el_aval()
         {
-            Assert.Equal(0, Firma("", 1, new[] { "por Email$" + Ayuda.Si, "^Guardar en archivo$" + Ayuda.Si }.Concat(GuardaYTermina).ToArray()));
+            Assert.Equal(0, Firma(1, new[] { "por Email$" + Ayuda.Si, "^Guardar en archivo$" + Ayuda.Si }.Concat(GuardaYTermina).ToArray()));
 
             XmlDocument doc = Aval();
             XmlNamespaceManager ns = Espacios(doc);
@@ -106,15 +105,17 @@ namespace BrivoNia.Tests
         [Fact]
         public void Sin_sello_sin_correo_o_sin_guardar()
         {
-            // The TSA down (the list then comes from the local file): no timestamp ends with 2.
-            Ayuda.StandIns(false);
+            // The TSA unavailable: no timestamp ends with 2. (Refused at once, the error would
+            // come before the notice, whose ShowDialog under Mono disables the error's box.)
+            string caida = Path.Combine(Ayuda.Estado, "tsa-caida");
+            File.WriteAllText(caida, "");
             try
             {
-                Assert.Equal(2, Firma(Ayuda.Aceptar, 1, Ayuda.Aceptar, Ayuda.Aceptar));
+                Assert.Equal(2, Firma(1, Ayuda.Aceptar, Ayuda.Aceptar));
             }
             finally
             {
-                Ayuda.StandIns(true);
+                File.Delete(caida);
             }
             Assert.False(File.Exists(Guardado));
 
@@ -123,7 +124,7 @@ namespace BrivoNia.Tests
                 + "<field name=\"useTimeStamp\">false</field></struct></setting></settings>");
             string registro = Path.Combine(Ayuda.Estado, "server.log");
             int peticiones = Regex.Matches(File.ReadAllText(registro), "POST /tsa/").Count;
-            Assert.Equal(0, Firma("", 1, new[] { "por Email$" + Ayuda.No, Ayuda.Aceptar }.Concat(GuardaYTermina).ToArray()));
+            Assert.Equal(0, Firma(1, new[] { "por Email$" + Ayuda.No, Ayuda.Aceptar }.Concat(GuardaYTermina).ToArray()));
             Assert.Equal(peticiones, Regex.Matches(File.ReadAllText(registro), "POST /tsa/").Count);
             Assert.Null(Aval().SelectSingleNode("//xades:UnsignedProperties", Espacios(Aval())));
             Assert.Empty(Directory.GetFiles(Correo));
@@ -131,13 +132,13 @@ namespace BrivoNia.Tests
             File.Delete(Path.Combine(Ayuda.Carpeta, "config.xml"));
 
             // A candidacy without email: the message, then the save.
-            Assert.Equal(0, Firma("", 2, new[] { Ayuda.Aceptar }.Concat(GuardaYTermina).ToArray()));
+            Assert.Equal(0, Firma(2, new[] { Ayuda.Aceptar }.Concat(GuardaYTermina).ToArray()));
             Assert.Equal("UNION VECINAL", Aval().SelectSingleNode("/oce/avalcandidatura/candidatura/nombre").InnerText);
             Assert.Empty(Directory.GetFiles(Correo));
             File.Delete(Guardado);
 
             // The save dialog cancelled: "Operación cancelada" and 1.
-            Assert.Equal(1, Firma("", 2, Ayuda.Aceptar, "^Save As$|key Escape", Ayuda.Aceptar));
+            Assert.Equal(1, Firma(2, Ayuda.Aceptar, "^Save As$|key Escape", Ayuda.Aceptar));
             Assert.False(File.Exists(Guardado));
         }
     }
