@@ -126,7 +126,8 @@ namespace BrivoNia.Tests
             int peticiones = Regex.Matches(File.ReadAllText(registro), "POST /tsa/").Count;
             Assert.Equal(0, Firma(1, new[] { "por Email$" + Ayuda.No, Ayuda.Aceptar }.Concat(GuardaYTermina).ToArray()));
             Assert.Equal(peticiones, Regex.Matches(File.ReadAllText(registro), "POST /tsa/").Count);
-            Assert.Null(Aval().SelectSingleNode("//xades:UnsignedProperties", Espacios(Aval())));
+            XmlDocument sinSello = Aval();
+            Assert.Null(sinSello.SelectSingleNode("//xades:UnsignedProperties", Espacios(sinSello)));
             Assert.Empty(Directory.GetFiles(Correo));
             File.Delete(Guardado);
             File.Delete(Path.Combine(Ayuda.Carpeta, "config.xml"));
