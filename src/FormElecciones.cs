@@ -648,8 +648,8 @@ namespace BrivoNia
             {
                 if (configuration.DefaultINE != null)
                 {
-                    // Selecting a constituency raises SelectedIndexChanged, which clears and
-                    // refills comboBoxCandidatura.
+                    // Selecting a constituency raises SelectedIndexChanged, which refills
+                    // comboBoxCandidatura and keeps the chosen candidacy when it runs there.
                     comboBoxcircunscripcionINE.SelectedItem = configuration.DefaultINE;
                     
                     if (configuration.LockINE)
@@ -713,6 +713,7 @@ namespace BrivoNia
                     buttonFNac.Enabled = false;
                 }
                 certSelected = cert;
+                UpdateDoIt();
             }
         }
 
@@ -1431,6 +1432,7 @@ namespace BrivoNia
                 }
             }
 
+            object candidatura = comboBoxCandidatura.SelectedItem;
             comboBoxCandidatura.Items.Clear();
 
             bool updateItem = false;
@@ -1457,6 +1459,7 @@ namespace BrivoNia
                 part.Sort();
                 comboBoxCandidatura.Items.Clear();
                 comboBoxCandidatura.Items.AddRange(part.ToArray());
+                comboBoxCandidatura.SelectedItem = candidatura;
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
@@ -89,8 +90,10 @@ namespace BrivoNia.Tests
         public void Config_xml_da_los_valores_y_bloqueos_del_formulario()
         {
             Configuration sinFichero = null;
-            ComboBox circ = null, elecciones = null;
+            ComboBox circ = null, elecciones = null, cand = null;
             string[] candidaturas = null;
+            object elegida = null, trasCambio = null;
+            bool firmar = false;
             Ayuda.EnUI(() =>
             {
                 Ayuda.Llama(typeof(Program), "StartConfig");
@@ -99,33 +102,44 @@ namespace BrivoNia.Tests
 <settings>
   <setting name=""Configuration"">
     <struct name=""BrivoNia.Configuration"">
-      <field name=""DefaultINE"">Sevilla</field>
+      <field name=""DefaultINE"">Madrid</field>
       <field name=""LockINE"">true</field>
+      <field name=""DefaultCandidatura"">PARTIDO DEL AVAL</field>
+      <field name=""LockCandidatura"">true</field>
       <field name=""DefaultElecciones"">SENADO</field>
       <field name=""LockElecciones"">0</field>
       <field name=""useTimeStamp"">false</field>
     </struct>
   </setting>
 </settings>");
-                Ayuda.Arranca();
-                FormElecciones fe = new FormElecciones();
-                // As after a certificate is found, so that only the locks disable the combos.
-                Ayuda.Campo<Panel>(fe, "panel2").Enabled = true;
+                FormElecciones fe = Ayuda.Formulario("DNIe");
+                // With every default set, finding the certificate is all that "Firmar" waits for.
+                Ayuda.Llama(fe, "button1_Click", fe, EventArgs.Empty);
+                firmar = Ayuda.Campo<Button>(fe, "buttonSign").Enabled;
                 circ = Ayuda.Campo<ComboBox>(fe, "comboBoxcircunscripcionINE");
                 elecciones = Ayuda.Campo<ComboBox>(fe, "comboBoxtipoelecciones");
-                ComboBox cand = Ayuda.Campo<ComboBox>(fe, "comboBoxCandidatura");
+                cand = Ayuda.Campo<ComboBox>(fe, "comboBoxCandidatura");
                 candidaturas = new string[cand.Items.Count];
                 cand.Items.CopyTo(candidaturas, 0);
+                elegida = cand.SelectedItem;
+                // The candidacy stays chosen in another constituency where it runs, and only there.
+                circ.SelectedItem = "Valencia/València";
+                trasCambio = cand.SelectedItem;
+                circ.SelectedItem = "Sevilla";
             });
 
             Assert.True(sinFichero.useTimeStamp);
             Assert.Null(sinFichero.DefaultINE);
             Assert.False(Properties.Settings.Default.Configuration.useTimeStamp);
-            Assert.Equal("Sevilla", circ.SelectedItem);
             Assert.False(circ.Enabled);
             Assert.Equal("SENADO", elecciones.SelectedItem);
             Assert.True(elecciones.Enabled);
-            Assert.Equal(new[] { "CANDIDATURA DEL SUR" }, candidaturas);
+            Assert.Equal(new[] { "PARTIDO DEL AVAL", "UNION VECINAL" }, candidaturas);
+            Assert.Equal("PARTIDO DEL AVAL", elegida);
+            Assert.True(firmar);
+            Assert.False(cand.Enabled);
+            Assert.Equal("PARTIDO DEL AVAL", trasCambio);
+            Assert.Null(cand.SelectedItem);
         }
     }
 }
