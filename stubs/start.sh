@@ -19,17 +19,22 @@ for pid in "$state"/*.pid; do [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null 
 cd "$state"
 cp "${1:-$here/../src/participantes.xml}" participantes.xml
 
+key() { # NAME: RSA key NAME.key, made again while a private component is short (Mono drops such a key)
+    until openssl genrsa -out "$1.key" 2048 2>/dev/null && openssl rsa -in "$1.key" -noout -text | awk '
+        /^[a-zA-Z]/ {f = $1} /^ / {gsub(/[ :]/, ""); n[f] += length($0) / 2; if (!s[f]++ && /^00/) n[f]--}
+        END {for (f in n) if (n[f] < (f ~ /modulus|privateExponent/ ? 256 : 128)) exit 1}'; do :; done
+}
 cert() { # NAME SUBJECT EXTENSIONS ISSUER: key NAME.key, certificate NAME.pem signed by ISSUER
-    openssl req -new -newkey rsa:2048 -nodes -keyout "$1.key" -out "$1.csr" -subj "$2" 2>/dev/null
+    key "$1"; openssl req -new -key "$1.key" -out "$1.csr" -subj "$2" 2>/dev/null
     openssl x509 -req -in "$1.csr" -CA "$4.pem" -CAkey "$4.key" -set_serial "0x$(openssl rand -hex 8)" \
         -days 3650 -extfile "$here/certs.cnf" -extensions "$3" -out "$1.pem" 2>/dev/null
 }
 if [ ! -f done ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.pem -days 3650 -subj "/CN=Stand-in CA" 2>/dev/null
+    key ca; openssl req -x509 -key ca.key -out ca.pem -days 3650 -subj "/CN=Stand-in CA" 2>/dev/null
     cert server "/CN=candidaturas.example" server ca
     cert tsa "/CN=Stand-in TSA" tsa ca
     for kind in dnie fnmt accv; do
-        openssl req -x509 -newkey rsa:2048 -nodes -keyout "$kind-root.key" -out "$kind-root.pem" -days 3650 \
+        key "$kind-root"; openssl req -x509 -key "$kind-root.key" -out "$kind-root.pem" -days 3650 \
             -subj "/CN=Test root $kind" -extensions root -config "$here/certs.cnf" 2>/dev/null
     done
     cert dnie "/serialNumber=12345678A/GN=JUAN/SN=GARCIA/CN=GARCIA LOPEZ, JUAN" dnie dnie-root
