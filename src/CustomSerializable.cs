@@ -18,6 +18,7 @@ namespace BrivoNia{
     //  items de serializacion
     //----------------------------------------
     private static List<Type> staticTypes = new List<Type>(){
+      typeof(bool),
       typeof(byte),
       typeof(char),
       typeof(decimal),
@@ -114,7 +115,7 @@ namespace BrivoNia{
         IList l = (IList)o;
         foreach (object elem in l){
           XmlNode inode = doc.CreateElement("item");
-          Object item = Serialize(elem, doc);
+          Object item = elem == null ? null : Serialize(elem, doc);
           // Elements that serialize to null still get an empty item, so the item count matches the
           // list count.
           if (item is String)
@@ -139,7 +140,7 @@ namespace BrivoNia{
             key.Value = (String)k;
             inode.Attributes.Append(key);
             // serializar el value
-            Object value = Serialize(de.Value, doc);
+            Object value = de.Value == null ? null : Serialize(de.Value, doc);
             if (value is String)
               inode.InnerText = (String)value;
             else if (value is XmlNode)
@@ -231,6 +232,8 @@ namespace BrivoNia{
           new Type[] { },
           new ParameterModifier[] { }
         );
+        if (ctorDefault == null)
+          return null;
         // crear una instancia vacia del tipo
         Object o = ctorDefault.Invoke(null);
         // recuperar el diccionario

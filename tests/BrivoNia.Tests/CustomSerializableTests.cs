@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 using Xunit;
@@ -67,6 +68,10 @@ namespace BrivoNia.Tests
             Assert.Equal(new List<int>() { 1, 2 }, Lee(lista, typeof(List<int>)));
             Assert.Null(CustomSerializable.Unserialize(lista));
             Assert.Null(Lee(lista, typeof(Dictionary<string, int>)));
+            Assert.Equal(new List<bool>() { true, false }, Lee((XmlNode)CustomSerializable.Serialize(new List<bool>() { true, false }, doc), typeof(List<bool>)));
+            // A null element or value still gets its empty item.
+            Assert.Equal(new[] { "a", "" }, ((XmlNode)CustomSerializable.Serialize(new List<string>() { "a", null }, doc)).SelectNodes("item").Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal("", ((XmlNode)CustomSerializable.Serialize(new Dictionary<string, string>() { { "a", null } }, doc)).SelectSingleNode("item[@key='a']").InnerText);
 
             XmlNode dic = (XmlNode)CustomSerializable.Serialize(new Dictionary<object, string>() { { "a", "x" }, { 7, "y" }, { new object(), "z" } }, doc);
             Assert.Equal(2, dic.SelectNodes("item").Count);
@@ -76,6 +81,8 @@ namespace BrivoNia.Tests
 
             XmlElement desconocido = doc.CreateElement("struct");
             desconocido.SetAttribute("name", "BrivoNia.NoExiste");
+            Assert.Null(CustomSerializable.Unserialize(desconocido));
+            desconocido.SetAttribute("name", "BrivoNia.FormAviso");
             Assert.Null(CustomSerializable.Unserialize(desconocido));
         }
     }
