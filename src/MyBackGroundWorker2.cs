@@ -33,10 +33,6 @@ namespace BrivoNia
 
         private bool inModalWait;
 
-        private object[] callback_params;
-        private Delegate callback_delegate;
-        private bool releaseLock;
-
         /// <summary>
         /// Copies the creating thread's cultures so formatting and messages on the worker match the
         /// UI.
@@ -97,11 +93,13 @@ namespace BrivoNia
         void ReportProgress_cb(Object t, ProgressChangedEventArgs args)
         {
             ignoreMSG = false;
-            callback_delegate.DynamicInvoke(callback_params);
-            if (releaseLock)
+            // Each notice carries its own delegate, parameters and release flag, so a later
+            // notice cannot overwrite one still waiting to be handled.
+            object[] aviso = (object[])args.UserState;
+            ((Delegate)aviso[0]).DynamicInvoke((object[])aviso[1]);
+            if ((bool)aviso[2])
             {
                 mylock.Release(1);
-                releaseLock = false;
             }
         }
 
@@ -204,10 +202,7 @@ namespace BrivoNia
         /// </summary>
         public void Notify(Delegate callback_delegate, params object[] callback_params)
         {
-            this.callback_delegate = callback_delegate;
-            this.callback_params = callback_params;
-            releaseLock = false;
-            backWork.ReportProgress(0);
+            backWork.ReportProgress(0, new object[] { callback_delegate, callback_params, false });
         }
 
 
@@ -217,10 +212,7 @@ namespace BrivoNia
         /// </summary>
         public void NotifyLock(Delegate callback_delegate, params object[] callback_params)
         {
-            this.callback_delegate = callback_delegate;
-            this.callback_params = callback_params;
-            releaseLock = true;
-            backWork.ReportProgress(0);
+            backWork.ReportProgress(0, new object[] { callback_delegate, callback_params, true });
             mylock.WaitOne(); // Bloqueamos el hilo mientras este proceso no se haya completado
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Collections.Concurrent;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -77,6 +79,32 @@ namespace BrivoNia.Tests
             {
                 Ayuda.StandIns(true);
             }
+        }
+
+        /// <summary>Keeps what is posted to it, to run it later on the test's thread.</summary>
+        class Cola : SynchronizationContext
+        {
+            public readonly BlockingCollection<Action> envios = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback d, object state) { envios.Add(() => d(state)); }
+        }
+
+        [Fact]
+        public void El_trabajador_entrega_cada_aviso_con_los_suyos()
+        {
+            // The worker that downloads the list: two notices, both sent before either is handled.
+            Cola cola = new Cola();
+            List<int> recibidos = new List<int>();
+            Action<int> anota = recibidos.Add;
+            SynchronizationContext antes = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(cola);
+            new MyBackgroundWorker2(my => { my.Notify(anota, 1); my.Notify(anota, 2); }, my => recibidos.Add(0)).Run();
+            SynchronizationContext.SetSynchronizationContext(antes);
+            List<Action> envios = new List<Action>();
+            Action envio;
+            while (envios.Count < 3 && cola.envios.TryTake(out envio, 10000))
+                envios.Add(envio);
+            envios.ForEach(e => e());
+            Assert.Equal(new[] { 1, 2, 0 }, recibidos);
         }
 
         [Fact]
