@@ -756,17 +756,21 @@ namespace BrivoNia
                 // procesar
                 X509Chain chain = new X509Chain(false);
 
-                // AllFlags makes the chain engine ignore every verification error, and revocation
-                // is not checked. Build therefore only locates the root, and acceptance depends on
-                // the root's SHA-1 being a key of goodSHA1Certs.
-                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags ;
+                // Only an untrusted root is allowed, since the root's SHA-1 being a key of
+                // goodSHA1Certs decides the trust; any other verification error, such as a bad
+                // signature or an expired certificate, rejects the certificate. Revocation is not
+                // checked.
+                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority ;
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EndCertificateOnly;
                 // Caps any online fetch of missing chain certificates during Build at five
                 // seconds.
                 chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 0, 5);
 
-                chain.Build(cert);
+                if (!chain.Build(cert))
+                {
+                    continue;
+                }
 
                 // El ChainElements sera de la siguiente forma:
                 // El certificado raiz es el ultimo en ser iterado de la collecion de certificados
@@ -971,13 +975,13 @@ namespace BrivoNia
                 }
             }
 
-            return true;
+            return false;
         }
 
         private string CorrigeDNI(string value)
         {
             int nif = -1;
-            Regex numRegEx = new Regex(@"([0-9]+)([a-zA-Z])?", RegexOptions.Compiled);
+            Regex numRegEx = new Regex(@"([XYZxyz]?)([0-9]+)([a-zA-Z])?", RegexOptions.Compiled);
 
             Match matchSeleccionado = numRegEx.Match(value);
 
@@ -985,10 +989,18 @@ namespace BrivoNia
             // and editable.
             if (matchSeleccionado.Captures.Count < 1) { return null; }
 
-            string numero = matchSeleccionado.Groups[1].Captures[0].Value;
+            string numero = matchSeleccionado.Groups[2].Captures[0].Value;
+            string prefijo = matchSeleccionado.Groups[1].Value.ToUpperInvariant();
 
             // A digit run too long for int fails TryParse and also yields null.
             if (!int.TryParse(numero, out nif)) { return null; }
+
+            // A foreign resident's NIE keeps its letter, which counts as 0, 1 or 2 (X, Y, Z) before
+            // the number for the control letter: "Y1234567" gives 11234567 % 23 = 10, "Y1234567X".
+            if (prefijo != "")
+            {
+                return prefijo + String.Format("{0:0000000}", nif) + letraNIF[(int)(("XYZ".IndexOf(prefijo) * 10000000L + nif) % letraNIF.Length)];
+            }
 
             // The control letter is rebuilt from the number modulo 23 and never copied from the
             // input, and the number is zero-padded to eight digits. "12345678" gives 12345678 % 23

@@ -42,7 +42,8 @@ namespace BrivoNia.Tests
         public void Un_DNIe_rellena_el_formulario_y_bloquea_ID_y_fecha()
         {
             FormElecciones fe;
-            Assert.Equal(new[] { Introduzca }, Busca(out fe, new[] { "DNIe" }));
+            // The DNIe signer whose signature was altered is not offered beside it.
+            Assert.Equal(new[] { Introduzca }, Busca(out fe, new[] { "DNIe" }, d => d.DialogResult = DialogResult.Cancel));
 
             Assert.Equal(new[] { "JUAN", "GARCIA", "LOPEZ", "12345678Z", "05/03/1980" }, Datos(fe));
             Assert.True(Ayuda.Campo<TextBox>(fe, "textBoxID").ReadOnly);
@@ -60,6 +61,8 @@ namespace BrivoNia.Tests
             Assert.True(Ayuda.Campo<TextBox>(fe, "textBoxFNac").Enabled);
             Busca(out fe, new[] { "ACCV" });
             Assert.Equal(new[] { "ANA", "MARTIN", "RUIZ", "11223344B", "" }, Datos(fe));
+            // A foreign resident's NIE keeps its letter, which counts in the control letter.
+            Assert.Equal("Y1234567X", Ayuda.Llama(fe, "CorrigeDNI", "Y1234567"));
         }
 
         [Fact]
@@ -73,6 +76,7 @@ namespace BrivoNia.Tests
         [Theory]
         [InlineData("checkDNIe", "dnie_sin_norepudio")]
         [InlineData("checkFNMT", "fnmt_incompleto")]
+        [InlineData("checkFNMT", "fnmt_sin_nombre")]
         [InlineData("checkACCV", "accv_politica_ajena")]
         public void Se_rechaza_el_certificado_que_no_tiene_la_forma_de_su_tipo(string comprobacion, string certificado)
         {
