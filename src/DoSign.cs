@@ -228,10 +228,10 @@ namespace BrivoNia
 				nodeKeyValue.AppendChild(nodeRSAKeyValue);
 				XmlNode nodeModulus = document.CreateElement("ds:Modulus", "http://www.w3.org/2000/09/xmldsig#");
 				nodeRSAKeyValue.AppendChild(nodeModulus);
-				nodeModulus.InnerText = Convert.ToBase64String(rsaPublicKey.Modulus.ToByteArray());
+				nodeModulus.InnerText = Convert.ToBase64String(rsaPublicKey.Modulus.ToByteArrayUnsigned());
 				XmlNode nodeExponent = document.CreateElement("ds:Exponent", "http://www.w3.org/2000/09/xmldsig#");
 				nodeRSAKeyValue.AppendChild(nodeExponent);
-				nodeExponent.InnerText = Convert.ToBase64String(rsaPublicKey.Exponent.ToByteArray());
+				nodeExponent.InnerText = Convert.ToBase64String(rsaPublicKey.Exponent.ToByteArrayUnsigned());
 			}
 			else
 			{
@@ -321,9 +321,9 @@ namespace BrivoNia
 			// encoded order.
 			nodeX509IssuerName.InnerText = certificate.IssuerDN.ToString(true, X509Name.DefaultSymbols);
 			
-			// X509SerialNumber is written only when the serial's LongValue is positive; otherwise
-			// IssuerSerial holds just the issuer name.
-			if (f.certUser.SerialNumber!=null && certificate.SerialNumber.LongValue > 0)
+			// X509SerialNumber is written only when the serial is positive; otherwise IssuerSerial
+			// holds just the issuer name.
+			if (f.certUser.SerialNumber!=null && certificate.SerialNumber.SignValue > 0)
 			{
 				XmlNode nodeX509SerialNumber = document.CreateElement("ds:X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
 				nodeIssuetSerial.AppendChild(nodeX509SerialNumber);
@@ -331,6 +331,7 @@ namespace BrivoNia
 			}
 			
 			XmlNode nodeSignerRole = document.CreateElement("xades:SignerRole", "http://uri.etsi.org/01903/v1.3.2#");
+			nodeSignedSSProperties.AppendChild(nodeSignerRole);
 			XmlNode nodeClaimedRoles = document.CreateElement("xades:ClaimedRoles", "http://uri.etsi.org/01903/v1.3.2#");
 			nodeSignerRole.AppendChild(nodeClaimedRoles);
 			XmlNode nodeClaimedRole = document.CreateElement("xades:ClaimedRole", "http://uri.etsi.org/01903/v1.3.2#");
@@ -356,10 +357,10 @@ namespace BrivoNia
 			nodeRefIdentifier.Attributes.Append(attRefIdentifier_Qualifier);
 			nodeRefIdentifier.InnerText = "urn:oid:1.2.840.10003.5.109.10";
 			XmlNode nodeMimeType = document.CreateElement("xades:MimeType", "http://uri.etsi.org/01903/v1.3.2#");
-			nodeObjectIdentifier.AppendChild(nodeMimeType);
+			nodeDataObjectFormat.AppendChild(nodeMimeType);
 			nodeMimeType.InnerText = "text/xml";
 			XmlNode nodeEncoding = document.CreateElement("xades:Encoding", "http://uri.etsi.org/01903/v1.3.2#");
-			nodeObjectIdentifier.AppendChild(nodeEncoding);
+			nodeDataObjectFormat.AppendChild(nodeEncoding);
 			
 			// UnsignedProperties is attached to QualifyingProperties only once a timestamp is
 			// obtained. Without one, the output has no UnsignedProperties.
@@ -584,9 +585,8 @@ namespace BrivoNia
 			saveFileDialog.FileName = (f.ID + ".xml");
 			if (saveFileDialog.ShowDialog() == DialogResult.OK)
 			{
-				Stream s = saveFileDialog.OpenFile();
-				s.Write(toSave, 0, toSave.Length);
-				s.Close();
+				using (Stream s = saveFileDialog.OpenFile())
+					s.Write(toSave, 0, toSave.Length);
 				MessageBox.Show("Firma guardada correctamente.");
 				System.Environment.Exit(0);
 			}

@@ -85,6 +85,9 @@ namespace BrivoNia.Tests
 
             X509Certificate2 cert = new X509Certificate2(Path.Combine(Ayuda.Estado, "dnie.pem"));
             Assert.Equal(cert.RawData, Convert.FromBase64String(nodo("//ds:KeyInfo/ds:X509Data/ds:X509Certificate").InnerText));
+            // The stand-in's serials are long, their low 64 bits read negative.
+            Assert.Equal(new Org.BouncyCastle.Math.BigInteger(cert.SerialNumber, 16).ToString(), nodo("//xades:IssuerSerial/ds:X509SerialNumber").InnerText);
+            Assert.Equal("text/xml", nodo("//xades:DataObjectFormat/xades:MimeType").InnerText);
             Assert.Equal(Sha1C14N(nodo("/oce/avalcandidatura")), Convert.FromBase64String(nodo("//ds:SignedInfo/ds:Reference[1]/ds:DigestValue").InnerText));
             Assert.Equal(Sha1C14N(nodo("//xades:SignedProperties")), Convert.FromBase64String(nodo("//ds:SignedInfo/ds:Reference[2]/ds:DigestValue").InnerText));
             Assert.Equal(Sha1C14N(nodo("//ds:KeyInfo")), Convert.FromBase64String(nodo("//ds:SignedInfo/ds:Reference[3]/ds:DigestValue").InnerText));
