@@ -37,10 +37,11 @@ namespace BrivoNia{
 
     /// <summary>
     /// Returns a string for bool and the primitive types, an XmlNode for lists, dictionaries and
-    /// marked classes when doc is given, and null for anything else. o must not be null, because
-    /// GetType is called on it.
+    /// marked classes when doc is given, and null for null or anything else.
     /// </summary>
     public static object Serialize(object o, XmlDocument doc){
+      if (o == null)
+        return null;
       System.Type t = o.GetType();
       // Written as lowercase "true"/"false"; UnserializeAs reads these back, along with "0" and
       // "1".
@@ -115,7 +116,7 @@ namespace BrivoNia{
         IList l = (IList)o;
         foreach (object elem in l){
           XmlNode inode = doc.CreateElement("item");
-          Object item = elem == null ? null : Serialize(elem, doc);
+          Object item = Serialize(elem, doc);
           // Elements that serialize to null still get an empty item, so the item count matches the
           // list count.
           if (item is String)
@@ -140,7 +141,7 @@ namespace BrivoNia{
             key.Value = (String)k;
             inode.Attributes.Append(key);
             // serializar el value
-            Object value = de.Value == null ? null : Serialize(de.Value, doc);
+            Object value = Serialize(de.Value, doc);
             if (value is String)
               inode.InnerText = (String)value;
             else if (value is XmlNode)
