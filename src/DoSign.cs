@@ -260,9 +260,9 @@ namespace BrivoNia
 			String QualifyingProperties_Id = idSignature + "-QualifyingProperties";
 			attAvalcandidatura_Id.Value = QualifyingProperties_Id;
 			nodeQualifyingProperties.Attributes.Append(attAvalcandidatura_Id);
-			XmlAttribute attXaKESXadesNamespace_Target = document.CreateAttribute("Target");
-			attXaKESXadesNamespace_Target.Value = "#" + Signature_Signature;
-			nodeQualifyingProperties.Attributes.Append(attXaKESXadesNamespace_Target);
+			XmlAttribute attQualifyingProperties_Target = document.CreateAttribute("Target");
+			attQualifyingProperties_Target.Value = "#" + Signature_Signature;
+			nodeQualifyingProperties.Attributes.Append(attQualifyingProperties_Target);
 			
 			XmlNode nodeSignedProperties = document.CreateElement("xades:SignedProperties", "http://uri.etsi.org/01903/v1.3.2#");
 			nodeQualifyingProperties.AppendChild(nodeSignedProperties);
@@ -312,11 +312,11 @@ namespace BrivoNia
 			// just declared.
 			nodeDigestValue.InnerText = Convert.ToBase64String(DigestUtilities.CalculateDigest("SHA-1", certificate.GetEncoded()));
 			
-			XmlNode nodeIssuetSerial = document.CreateElement("xades:IssuerSerial", "http://uri.etsi.org/01903/v1.3.2#");
-			nodeCert.AppendChild(nodeIssuetSerial);
+			XmlNode nodeIssuerSerial = document.CreateElement("xades:IssuerSerial", "http://uri.etsi.org/01903/v1.3.2#");
+			nodeCert.AppendChild(nodeIssuerSerial);
 			
 			XmlNode nodeX509IssuerName = document.CreateElement("ds:X509IssuerName", "http://www.w3.org/2000/09/xmldsig#");
-			nodeIssuetSerial.AppendChild(nodeX509IssuerName);
+			nodeIssuerSerial.AppendChild(nodeX509IssuerName);
 			// Passing true reverses the order of the relative distinguished names from their
 			// encoded order.
 			nodeX509IssuerName.InnerText = certificate.IssuerDN.ToString(true, X509Name.DefaultSymbols);
@@ -326,7 +326,7 @@ namespace BrivoNia
 			if (f.certUser.SerialNumber!=null && certificate.SerialNumber.SignValue > 0)
 			{
 				XmlNode nodeX509SerialNumber = document.CreateElement("ds:X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
-				nodeIssuetSerial.AppendChild(nodeX509SerialNumber);
+				nodeIssuerSerial.AppendChild(nodeX509SerialNumber);
 				nodeX509SerialNumber.InnerText = certificate.SerialNumber.ToString();
 			}
 			
@@ -375,10 +375,10 @@ namespace BrivoNia
 			
 			XmlNode nodeTimeStamp = document.CreateElement("xades:SignatureTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
 			nodeUnsigned_SP.AppendChild(nodeTimeStamp);
-			XmlAttribute attXaKESXadesNamespace_Id = document.CreateAttribute("Id");
+			XmlAttribute attSignatureTimeStamp_Id = document.CreateAttribute("Id");
 			String SignatureTimeStamp_Id = idSignature + "-SignatureTimeStamp";
-			attXaKESXadesNamespace_Id.Value = SignatureTimeStamp_Id;
-			nodeTimeStamp.Attributes.Append(attXaKESXadesNamespace_Id);
+			attSignatureTimeStamp_Id.Value = SignatureTimeStamp_Id;
+			nodeTimeStamp.Attributes.Append(attSignatureTimeStamp_Id);
 			
 			canonicalizationMethodNode = document.CreateElement("ds:CanonicalizationMethod", "http://www.w3.org/2000/09/xmldsig#");
 			nodeTimeStamp.AppendChild(canonicalizationMethodNode);
