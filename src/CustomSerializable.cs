@@ -93,9 +93,9 @@ namespace BrivoNia{
       return false;
     }
 
-    private static MethodInfo GetMethodByName(MethodInfo[] methodInfo, string p){
+    private static MethodInfo GetMethodByName(MethodInfo[] methodInfo, string name){
       foreach (MethodInfo mi in methodInfo)
-        if (mi.Name == p)
+        if (mi.Name == name)
           return mi;
       return null;
     }
@@ -167,17 +167,17 @@ namespace BrivoNia{
           if (isCustomSerializable(f)){
             object value = f.GetValue(o);
             if (value != null){
-              object serialized2 = Serialize(value, doc);
-              if (serialized2 != null){
+              object serialized = Serialize(value, doc);
+              if (serialized != null){
                 // insertar en el nodo, con su nombre como atributo
                 XmlElement xe = doc.CreateElement("field");
                 XmlAttribute name = doc.CreateAttribute("name");
                 name.Value = f.Name;
                 xe.Attributes.Append(name);
-                if (serialized2 is String)
-                  xe.InnerText = (String)serialized2;
-                else if (serialized2 is XmlNode)
-                  xe.AppendChild((XmlNode)serialized2);
+                if (serialized is String)
+                  xe.InnerText = (String)serialized;
+                else if (serialized is XmlNode)
+                  xe.AppendChild((XmlNode)serialized);
                 node.AppendChild(xe);
               }
             }
@@ -252,13 +252,13 @@ namespace BrivoNia{
               // recuperar el MemberInfo correspondiente
               FieldInfo fieldInfo = serializedFields[fieldName];
               // recuperar el tipo serializado del item
-              XmlNodeList qna = itemNode.SelectNodes("struct|list|dictionary");
+              XmlNodeList valueNodes = itemNode.SelectNodes("struct|list|dictionary");
               object fieldVal;
               // detectar si es un item simple
-              if (qna == null || qna.Count == 0)
+              if (valueNodes == null || valueNodes.Count == 0)
                 fieldVal = UnserializeAs(itemNode.InnerText, fieldInfo.FieldType);
               else
-                fieldVal = Unserialize(qna[0], fieldInfo.FieldType);
+                fieldVal = Unserialize(valueNodes[0], fieldInfo.FieldType);
               // asignar el campo anterior al miembro de la estructura
               fieldInfo.SetValue(o, fieldVal);
             }
@@ -423,18 +423,18 @@ namespace BrivoNia{
         return Unserialize(diccionaryList[0], type);
       }
       // no es list y no es diccionario
-      XmlNodeList list2 = itemNode.SelectNodes("struct");
-      if (list2.Count != 1)
+      XmlNodeList structList = itemNode.SelectNodes("struct");
+      if (structList.Count != 1)
         return null;
-      XmlNode listNode = list2[0];
+      XmlNode structNode = structList[0];
       // recuperar el tipo del nodo
-      XmlAttribute xmlattr = listNode.Attributes["name"];
+      XmlAttribute xmlattr = structNode.Attributes["name"];
       if (xmlattr == null)
         return null;
       // comprobar que el tipo del struct coincide
       if (xmlattr.Value != type.FullName)
         return null;
-      return Unserialize(listNode, type);
+      return Unserialize(structNode, type);
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ namespace BrivoNia
         /// Points every provider at fileName inside the given folder and reloads the settings from
         /// it.
         /// </summary>
-        public static void SetConfigutarionPath(ApplicationSettingsBase settings, string fileName, FolderType folderType)
+        public static void SetConfigurationPath(ApplicationSettingsBase settings, string fileName, FolderType folderType)
         {
             string folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             configurationPath = Path.Combine(folder, fileName);

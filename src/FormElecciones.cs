@@ -852,9 +852,9 @@ namespace BrivoNia
             if (x509possible.Count > 1)
             {
                 X509Certificate2Collection elegirCertificados = new X509Certificate2Collection();
-                foreach (Combo hola in x509possible)
+                foreach (Combo combo in x509possible)
                 {
-                    elegirCertificados.Add(hola.x509out);
+                    elegirCertificados.Add(combo.x509out);
                 }
 
                 X509Certificate2Collection cres = X509Certificate2UI.SelectFromCollection(elegirCertificados, "Certificados", "Selecciona un certificado", X509SelectionFlag.SingleSelection, this.Handle);
@@ -865,11 +865,11 @@ namespace BrivoNia
                 }
                 else
                 {
-                    foreach (Combo hola in x509possible)
+                    foreach (Combo combo in x509possible)
                     {
-                        if (CompareArray(hola.x509out.RawData, cres[0].RawData))
+                        if (CompareArray(combo.x509out.RawData, cres[0].RawData))
                         {
-                            res = hola;
+                            res = combo;
                             break;
                         }
                     }
@@ -1227,17 +1227,17 @@ namespace BrivoNia
         }
 
         /// <summary>
-        /// x509Certificate is the end certificate's issuer.
+        /// emisor is the end certificate's issuer.
         /// </summary>
-        private bool checkIzenpe(X509Certificate cert, ref Firmante firmante, X509Certificate x509Certificate)
+        private bool checkIzenpe(X509Certificate cert, ref Firmante firmante, X509Certificate emisor)
         {
             try
             {
                 // Comprueba la cadena
-                byte[] hashCertificadoRaiz = DigestUtilities.CalculateDigest("SHA1", x509Certificate.GetEncoded());
+                byte[] hashCertificadoEmisor = DigestUtilities.CalculateDigest("SHA1", emisor.GetEncoded());
                 // The issuer certificate's SHA-1, in base64, must equal this fixed value;
                 // otherwise the certificate is rejected before any name is read.
-                if (Convert.ToBase64String(hashCertificadoRaiz) != "ucqwDkE4Bqo/6jpbKPm7OefvFQo=")
+                if (Convert.ToBase64String(hashCertificadoEmisor) != "ucqwDkE4Bqo/6jpbKPm7OefvFQo=")
                 {
                     return false;
                 }
@@ -1250,8 +1250,8 @@ namespace BrivoNia
                 IList values = subject.GetOidList();
                 foreach (DerObjectIdentifier ad in values)
                 {
-                    IList x = subject.GetValueList(ad);
-                    string dato = (string)x[0];
+                    IList valores = subject.GetValueList(ad);
+                    string dato = (string)valores[0];
                     switch (ad.Id)
                     {
                         case "2.5.4.5":
@@ -1302,13 +1302,13 @@ namespace BrivoNia
                     byte[] derOctets = valuer.GetOctets();
                     Asn1InputStream inStream = new Asn1InputStream(derOctets);
                     Asn1Object attrHashtable = inStream.ReadObject();
-                    System.Collections.Hashtable x = new System.Collections.Hashtable();
+                    System.Collections.Hashtable attrs = new System.Collections.Hashtable();
                     foreach (Asn1Object derObject in (Asn1Sequence)attrHashtable)
                     {
                         Org.BouncyCastle.Asn1.Cms.Attribute attr = new Org.BouncyCastle.Asn1.Cms.Attribute((Asn1Sequence)derObject);
-                        x.Add(attr.AttrType, attr);
+                        attrs.Add(attr.AttrType, attr);
                     }
-                    AttributeTable attrTable = new AttributeTable(x);
+                    AttributeTable attrTable = new AttributeTable(attrs);
                     inStream.Close();
 
                     DerObjectIdentifier fNacDerId = new DerObjectIdentifier("1.3.6.1.5.5.7.9.1");
@@ -1330,16 +1330,16 @@ namespace BrivoNia
             return false;
         }
 
-        private bool inSubtree(string piId, string p)
+        private bool inSubtree(string piId, string subtree)
         {
-            if (p == null) { return false; }
+            if (subtree == null) { return false; }
             if (piId == null) { return false; }
-            if (p == piId) { return true; }
-            if (piId.Length <= p.Length) { return false; }
+            if (subtree == piId) { return true; }
+            if (piId.Length <= subtree.Length) { return false; }
             // Matches on whole arcs: "1.3.6.1.4.1.8149.3.6" accepts itself and
             // "1.3.6.1.4.1.8149.3.6.2" but not "1.3.6.1.4.1.8149.3.60", since the character after
             // the prefix must be a dot.
-            if (piId.Substring(0, p.Length) == p && piId[p.Length] == '.') { return true; }
+            if (piId.Substring(0, subtree.Length) == subtree && piId[subtree.Length] == '.') { return true; }
             return false;
         }
 
@@ -1602,14 +1602,14 @@ namespace BrivoNia
             UpdateDoIt();
         }
 
-        private string TruncateString(string p, int p_2)
+        private string TruncateString(string text, int length)
         {
-            // Keeps the first p_2 characters: a 22-character name cut to 20 loses its last two.
-            if (p.Length > p_2)
+            // Keeps the first length characters: a 22-character name cut to 20 loses its last two.
+            if (text.Length > length)
             {
-                return p.Substring(0, p_2);
+                return text.Substring(0, length);
             }
-            return p;
+            return text;
         }
 
         private void buttonSign_Click(object sender, EventArgs e)

@@ -60,7 +60,7 @@ namespace BrivoNia
         /// </summary>
         private static void StartConfig()
         {
-            CustomXmlSettingsProvider.SetConfigutarionPath(Properties.Settings.Default, "config.xml", CustomXmlSettingsProvider.FolderType.APPLICATION);
+            CustomXmlSettingsProvider.SetConfigurationPath(Properties.Settings.Default, "config.xml", CustomXmlSettingsProvider.FolderType.APPLICATION);
             if (Properties.Settings.Default.Configuration == null) // No hay configuracion
             {
                 Properties.Settings.Default.Configuration = new Configuration();
@@ -79,7 +79,7 @@ namespace BrivoNia
                 // The download runs on a worker thread while the notice form runs its own message
                 // loop; the end callback closes the notice, which ends the Application.Run below.
                 MyBackgroundWorker2 back = new MyBackgroundWorker2((MyBackgroundWorker2 my) => {
-                    ms = getParticipantes4RenteTra();
+                    ms = getParticipantesRed();
                 },
                 (MyBackgroundWorker2 my) =>
                 {
@@ -190,7 +190,7 @@ namespace BrivoNia
         /// Returns the downloaded list rewound to position 0, or null on any failure; the caller
         /// relies on null to fall back to the local file.
         /// </summary>
-        private static MemoryStream getParticipantes4RenteTra()
+        private static MemoryStream getParticipantesRed()
         {
             MemoryStream retMS = null;
             try
