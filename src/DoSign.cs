@@ -166,8 +166,8 @@ namespace BrivoNia
 			XmlAttribute attSignedProperties_Type = document.CreateAttribute("Type");
 			attSignedProperties_Type.Value = "http://uri.etsi.org/01903#SignedProperties";
 			signedPropertiesReferenceNode.Attributes.Append(attSignedProperties_Type);
-			// This URI must equal the Id later given to xades:SignedProperties; both are built
-			// from idSignature plus "-SignedProperties".
+			// This URI must equal the Id later given to xades:SignedProperties; both take
+			// idSignedProperties.
 			String idSignedProperties = idSignature + "-SignedProperties";
 			attAvalcandidatura_URI = document.CreateAttribute("URI");
 			attAvalcandidatura_URI.Value = "#" + idSignedProperties;
@@ -201,8 +201,7 @@ namespace BrivoNia
 			
 			XmlNode signatureValueNode = document.CreateElement("ds:SignatureValue", "http://www.w3.org/2000/09/xmldsig#");
 			attAvalcandidatura_Id = document.CreateAttribute("Id");
-			String Signature_SignatureValue = idSignature + "-SignatureValue";
-			attAvalcandidatura_Id.Value = Signature_SignatureValue;
+			attAvalcandidatura_Id.Value = idSignature + "-SignatureValue";
 			signatureValueNode.Attributes.Append(attAvalcandidatura_Id);
 			// Calculamos la firma más adelante
 			
@@ -257,8 +256,7 @@ namespace BrivoNia
 			XmlNode nodeQualifyingProperties = document.CreateElement("xades:QualifyingProperties", "http://uri.etsi.org/01903/v1.3.2#");
 			nodeObject.AppendChild(nodeQualifyingProperties);
 			attAvalcandidatura_Id = document.CreateAttribute("Id");
-			String QualifyingProperties_Id = idSignature + "-QualifyingProperties";
-			attAvalcandidatura_Id.Value = QualifyingProperties_Id;
+			attAvalcandidatura_Id.Value = idSignature + "-QualifyingProperties";
 			nodeQualifyingProperties.Attributes.Append(attAvalcandidatura_Id);
 			XmlAttribute attQualifyingProperties_Target = document.CreateAttribute("Target");
 			attQualifyingProperties_Target.Value = "#" + Signature_Signature;
@@ -267,8 +265,7 @@ namespace BrivoNia
 			XmlNode nodeSignedProperties = document.CreateElement("xades:SignedProperties", "http://uri.etsi.org/01903/v1.3.2#");
 			nodeQualifyingProperties.AppendChild(nodeSignedProperties);
 			attAvalcandidatura_Id = document.CreateAttribute("Id");
-			String SignedProperties_Id = idSignature + "-SignedProperties";
-			attAvalcandidatura_Id.Value = SignedProperties_Id;
+			attAvalcandidatura_Id.Value = idSignedProperties;
 			nodeSignedProperties.Attributes.Append(attAvalcandidatura_Id);
 			
 			XmlNode nodeSignedSSProperties = document.CreateElement("xades:SignedSignatureProperties", "http://uri.etsi.org/01903/v1.3.2#");
@@ -366,8 +363,7 @@ namespace BrivoNia
 			// obtained. Without one, the output has no UnsignedProperties.
 			XmlNode nodeUnsigned_P = document.CreateElement("xades:UnsignedProperties", "http://uri.etsi.org/01903/v1.3.2#");
 			attAvalcandidatura_Id = document.CreateAttribute("Id");
-			String Unsigned_P_Id = idSignature + "-UnsignedProperties";
-			attAvalcandidatura_Id.Value = Unsigned_P_Id;
+			attAvalcandidatura_Id.Value = idSignature + "-UnsignedProperties";
 			nodeUnsigned_P.Attributes.Append(attAvalcandidatura_Id);
 			
 			XmlNode nodeUnsigned_SP = document.CreateElement("xades:UnsignedSignatureProperties", "http://uri.etsi.org/01903/v1.3.2#");
@@ -376,8 +372,7 @@ namespace BrivoNia
 			XmlNode nodeTimeStamp = document.CreateElement("xades:SignatureTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
 			nodeUnsigned_SP.AppendChild(nodeTimeStamp);
 			XmlAttribute attSignatureTimeStamp_Id = document.CreateAttribute("Id");
-			String SignatureTimeStamp_Id = idSignature + "-SignatureTimeStamp";
-			attSignatureTimeStamp_Id.Value = SignatureTimeStamp_Id;
+			attSignatureTimeStamp_Id.Value = idSignature + "-SignatureTimeStamp";
 			nodeTimeStamp.Attributes.Append(attSignatureTimeStamp_Id);
 			
 			canonicalizationMethodNode = document.CreateElement("ds:CanonicalizationMethod", "http://www.w3.org/2000/09/xmldsig#");
@@ -388,8 +383,7 @@ namespace BrivoNia
 			
 			XmlNode nodeEncapsulatedTimeStamp = document.CreateElement("xades:EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
 			XmlAttribute attEncapsulatedTimeStamp_Id = document.CreateAttribute("Id");
-			String EncapsulatedTimeStamp_Id = idSignature + "-EncapsulatedTimeStamp";
-			attEncapsulatedTimeStamp_Id.Value = EncapsulatedTimeStamp_Id;
+			attEncapsulatedTimeStamp_Id.Value = idSignature + "-EncapsulatedTimeStamp";
 			nodeEncapsulatedTimeStamp.Attributes.Append(attEncapsulatedTimeStamp_Id);
 			
 			// Must run before any digest is computed. It adds text nodes inside avalcandidatura,
@@ -489,7 +483,7 @@ namespace BrivoNia
 			
 			// Serialized after all changes, as UTF-8 to match the declared encoding. The saved or
 			// mailed bytes therefore contain the same whitespace that was digested.
-			byte[] toSave = System.Text.UTF8Encoding.UTF8.GetBytes(document.InnerXml.ToString());
+			byte[] toSave = System.Text.UTF8Encoding.UTF8.GetBytes(document.InnerXml);
 			
 			bool emailRequest = false;
 			bool emailSent = false;

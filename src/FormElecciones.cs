@@ -1030,7 +1030,7 @@ namespace BrivoNia
 
                 firmante = new Firmante();
 
-                HashSet nonCriticalOids = (HashSet)cert.GetNonCriticalExtensionOids();
+                ISet nonCriticalOids = cert.GetNonCriticalExtensionOids();
                 DerObjectIdentifier piOidH = new DerObjectIdentifier("2.5.29.9");
                 if (nonCriticalOids.Contains(piOidH.Id))
                 {
@@ -1053,7 +1053,7 @@ namespace BrivoNia
                         inStream.Close();
 
                         DerObjectIdentifier fNacDerId = new DerObjectIdentifier("1.3.6.1.5.5.7.9.1");
-                        if (attrTable.ToHashtable().ContainsKey((object)fNacDerId))
+                        if (attrTable.ToHashtable().ContainsKey(fNacDerId))
                         {
                             Asn1Set asn1Set = attrTable[fNacDerId].AttrValues;
                             DerGeneralizedTime time = (DerGeneralizedTime)asn1Set[0];
@@ -1243,7 +1243,7 @@ namespace BrivoNia
                 }
 
                 firmante = new Firmante();
-                X509Name subject = (X509Name)cert.SubjectDN;
+                X509Name subject = cert.SubjectDN;
                 // Obtiene el nombre
                 int id = 0;
                 String apellidos = null;
@@ -1286,7 +1286,7 @@ namespace BrivoNia
                 firmante.apellido2 = apellidosSeparados[1];
                 firmante.apellidos_parsed = true;
 
-                HashSet nonCriticalOids = (HashSet)cert.GetNonCriticalExtensionOids();
+                ISet nonCriticalOids = cert.GetNonCriticalExtensionOids();
                 DerObjectIdentifier piOidH = new DerObjectIdentifier("2.5.29.9");
                 // Unlike checkDNIe, which reads names regardless, a missing directory attributes
                 // extension here still accepts the certificate, just without a birth date.
@@ -1312,7 +1312,7 @@ namespace BrivoNia
                     inStream.Close();
 
                     DerObjectIdentifier fNacDerId = new DerObjectIdentifier("1.3.6.1.5.5.7.9.1");
-                    if (attrTable.ToHashtable().ContainsKey((object)fNacDerId))
+                    if (attrTable.ToHashtable().ContainsKey(fNacDerId))
                     {
                         Asn1Set asn1Set = attrTable[fNacDerId].AttrValues;
                         DerGeneralizedTime time = (DerGeneralizedTime)asn1Set[0];

@@ -204,7 +204,6 @@ namespace BrivoNia
                 request.Timeout = 30000;
                 request.Proxy = null; // No usar proxy
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                HttpStatusCode respCode = response.StatusCode;
                 Stream responseStr = response.GetResponseStream();
 
                 byte[] cbinary = new byte[32768];

@@ -53,7 +53,6 @@ namespace BrivoNia
                 requestStream.Write(reqarray, 0, reqarray.Length);
                 requestStream.Close();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                HttpStatusCode statusCode = response.StatusCode;
                 Stream responseStr = response.GetResponseStream();
 
                 byte[] cbinary = new byte[32768];
