@@ -920,10 +920,10 @@ namespace BrivoNia
             foreach (object altName in altNames)
             {
                 // Bouncy Castle returns each alternative name as a two-item list of GeneralName
-                // tag and value; tag 4 is directoryName.
+                // tag and value.
                 ArrayList entry = altName as ArrayList;
                 // solo directoryName
-                if (entry == null || entry.Count < 2 || !(entry[0] is int) || (int)entry[0] != 4)
+                if (entry == null || entry.Count < 2 || !(entry[0] is int) || (int)entry[0] != GeneralName.DirectoryName)
                 {
                     continue;
                 }
@@ -1031,7 +1031,7 @@ namespace BrivoNia
                 firmante = new Firmante();
 
                 ISet nonCriticalOids = cert.GetNonCriticalExtensionOids();
-                DerObjectIdentifier piOidH = new DerObjectIdentifier("2.5.29.9");
+                DerObjectIdentifier piOidH = X509Extensions.SubjectDirectoryAttributes;
                 if (nonCriticalOids.Contains(piOidH.Id))
                 {
                     object derobj = cert.GetExtensionValue(piOidH);
@@ -1052,7 +1052,7 @@ namespace BrivoNia
                         AttributeTable attrTable = new AttributeTable(attrs);
                         inStream.Close();
 
-                        DerObjectIdentifier fNacDerId = new DerObjectIdentifier("1.3.6.1.5.5.7.9.1");
+                        DerObjectIdentifier fNacDerId = X509Name.DateOfBirth;
                         if (attrTable.ToHashtable().ContainsKey(fNacDerId))
                         {
                             Asn1Set asn1Set = attrTable[fNacDerId].AttrValues;
@@ -1163,7 +1163,7 @@ namespace BrivoNia
                 {
                     ArrayList entry = altName as ArrayList;
                     // solo directoryName
-                    if (entry == null || entry.Count < 2 || !(entry[0] is int) || (int)entry[0] != 4)
+                    if (entry == null || entry.Count < 2 || !(entry[0] is int) || (int)entry[0] != GeneralName.DirectoryName)
                     {
                         continue;
                     }
@@ -1287,7 +1287,7 @@ namespace BrivoNia
                 firmante.apellidos_parsed = true;
 
                 ISet nonCriticalOids = cert.GetNonCriticalExtensionOids();
-                DerObjectIdentifier piOidH = new DerObjectIdentifier("2.5.29.9");
+                DerObjectIdentifier piOidH = X509Extensions.SubjectDirectoryAttributes;
                 // Unlike checkDNIe, which reads names regardless, a missing directory attributes
                 // extension here still accepts the certificate, just without a birth date.
                 if (!nonCriticalOids.Contains(piOidH.Id))
@@ -1311,7 +1311,7 @@ namespace BrivoNia
                     AttributeTable attrTable = new AttributeTable(attrs);
                     inStream.Close();
 
-                    DerObjectIdentifier fNacDerId = new DerObjectIdentifier("1.3.6.1.5.5.7.9.1");
+                    DerObjectIdentifier fNacDerId = X509Name.DateOfBirth;
                     if (attrTable.ToHashtable().ContainsKey(fNacDerId))
                     {
                         Asn1Set asn1Set = attrTable[fNacDerId].AttrValues;
