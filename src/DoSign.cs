@@ -654,7 +654,7 @@ namespace BrivoNia
 			}
 		}
 		
-		public static byte[] getCanonicalizated(XmlNode avalcandidatura){
+		public static byte[] getCanonicalizated(XmlNode node){
 			
 			// false selects C14N without comments, the variant named by the canonicalization URIs
 			// above.
@@ -662,7 +662,7 @@ namespace BrivoNia
 			// Selects the node itself, all descendant elements, their attributes and text nodes as
 			// the node-set to canonicalize.
 			string select = ".|.//*|.//@*|.//text()";
-			t.LoadInput(avalcandidatura.SelectNodes(select));
+			t.LoadInput(node.SelectNodes(select));
 			Stream output = (Stream)t.GetOutput(typeof(Stream));
 			if (output.Length <= MAX_TOTAL_OBJECT) // encapsulado (x 1.333) en base64 -> 87380000  // DER -> 65536000
 			{ 
